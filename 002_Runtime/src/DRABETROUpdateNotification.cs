@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using DRABETRO.Runtime;
 
 internal sealed class UpdateCheckController : IDisposable
 {

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using DRABETRO.Runtime;
 
 internal static class UpdateFeed
 {
