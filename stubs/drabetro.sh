@@ -23,6 +23,12 @@ export LD_LIBRARY_PATH=$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 export PATH=$here/bin:$PATH
 export DRABETRO_OPENER_LOG=${DRABETRO_OPENER_LOG:-$out/opened.log}
 dotnet build "$root/DRABETRO.slnx" -nologo -v quiet
+# Mono has no System.Speech: the recognizer stand-in (stubs/speech) goes beside DRABETRO.exe and the tests.
+if [ ! -d /usr/lib/mono/gac/System.Speech ]; then
+    dotnet build "$here/speech/System.Speech.csproj" -nologo -v quiet -o "$out/speech"
+    cp "$out/speech/System.Speech.dll" "$root/bin/Debug/net48/"
+    cp "$out/speech/System.Speech.dll" "$root/tests/bin/Debug/net48/"
+fi
 
 display() { if [ -n "${DISPLAY:-}" ]; then "$@"; else xvfb-run -a "$@"; fi; }
 case "${1:-}" in

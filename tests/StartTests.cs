@@ -28,9 +28,7 @@ public class StartTests
             var log = new StringWriter();
             TextWriter error = Console.Error;
             Console.SetError(TextWriter.Synchronized(log));
-            var main = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
-            main.SetApartmentState(ApartmentState.STA);
-            main.Start();
+            var main = Ui.Post(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
             try
             {
                 Form window = null;
@@ -47,7 +45,7 @@ public class StartTests
                     Assert.False(window.Controls["DRABETROUpdateBanner"].Visible);
                     window.Close();
                 });
-                Assert.True(main.Join(30000));
+                Ui.Wait(main);
             }
             finally { Console.SetError(error); }
             Assert.Contains("storage root: 1 copied, 0 identical, 0 kept", log.ToString());

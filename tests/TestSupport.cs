@@ -1,5 +1,12 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -40,5 +47,79 @@ internal sealed class TempFolders : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>
+/// The one UI thread that every window of the tests lives on, one after another: Mono's WinForms
+/// posts async continuations to the first thread that made a control, whatever thread awaits.
+/// </summary>
+internal static class Ui
+{
+    private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+
+    static Ui()
+    {
+        var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    internal static Task Post(Action action)
+    {
+        var done = new TaskCompletionSource<bool>();
+        work.Add(() =>
+        {
+            try { action(); done.SetResult(true); }
+            catch (Exception ex) { done.SetException(ex); }
+        });
+        return done.Task;
+    }
+
+    internal static void Wait(Task task)
+    {
+        Assert.True(task.Wait(60000), "The UI thread timed out.");
+        task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// Opens a MainWindow, runs body on the UI thread once it is shown, with the messages the window
+    /// posts, then closes it.
+    /// </summary>
+    internal static void WithWindow(Func<MainWindow, List<Dictionary<string, object>>, Task> body)
+    {
+        ExceptionDispatchInfo failure = null;
+        Wait(Post(() =>
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            var window = new MainWindow();
+            var posted = new List<Dictionary<string, object>>();
+            window.MessagePosted += json => posted.Add((Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(json));
+            window.Shown += async delegate
+            {
+                try { await body(window, posted); }
+                catch (Exception ex) { failure = ExceptionDispatchInfo.Capture(ex); }
+                window.Close();
+            };
+            Application.Run(window);
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = culture;
+        }));
+        if (failure != null) failure.Throw();
+    }
+
+    internal static string Json(params object[] pairs)
+    {
+        var message = new Dictionary<string, object>();
+        for (int i = 0; i < pairs.Length; i += 2) message[(string)pairs[i]] = pairs[i + 1];
+        return new JavaScriptSerializer().Serialize(message);
+    }
+
+    /// <summary>
+    /// Waits on the UI thread, which keeps handling messages, until the condition holds.
+    /// </summary>
+    internal static async Task Until(Func<bool> condition)
+    {
+        for (int i = 0; i < 500 && !condition(); i++) await Task.Delay(20);
+        Assert.True(condition(), "Timed out waiting for the window.");
     }
 }

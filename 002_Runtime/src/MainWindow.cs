@@ -19,6 +19,7 @@ internal sealed class MainWindow : Form
 {
     private readonly UpdateBanner banner = new UpdateBanner();
     private readonly UpdateCheckController updates;
+    private readonly SpeechDictation dictation;
     private readonly JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     private WebView2 web;
     private Uri appURL;
@@ -40,6 +41,7 @@ internal sealed class MainWindow : Form
         banner.DownloadRequested += DownloadRequested;
         updates = new UpdateCheckController(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DRABETRO"), Program.Log);
+        dictation = new SpeechDictation(this, Post, Program.Log);
     }
 
     protected override async void OnShown(EventArgs e)
@@ -114,6 +116,9 @@ internal sealed class MainWindow : Form
             requestId = Field(message, "requestId");
             switch (type)
             {
+                case "drabetro-speech-dictation":
+                    Dictate(message);
+                    return;
                 default:
                     throw new InvalidOperationException("The Windows host does not handle \"" + type + "\" messages.");
             }
@@ -122,6 +127,19 @@ internal sealed class MainWindow : Form
         {
             Post(new Dictionary<string, object> { { "type", type }, { "requestId", requestId }, { "error", ex.Message } });
         }
+    }
+
+    /// <summary>
+    /// Dictation replies are what SpeechDictation publishes, posted as they are.
+    /// </summary>
+    private void Dictate(Dictionary<string, object> message)
+    {
+        string action = Field(message, "action");
+        string id = Field(message, "requestId"), account = Field(message, "accountId"), project = Field(message, "projectEpoch"),
+            document = Field(message, "documentEpoch"), session = Field(message, "assistantSession");
+        if (action == "start") dictation.Start(id, account, project, document, session);
+        else if (action == "stop") dictation.Stop(id, account, project, document, session);
+        else throw new InvalidOperationException("Unknown dictation action \"" + action + "\".");
     }
 
     internal void Post(Dictionary<string, object> message)
@@ -143,6 +161,7 @@ internal sealed class MainWindow : Form
         if (disposing)
         {
             updates.Dispose();
+            dictation.Dispose();
             banner.HideOffer();
             if (installingPackage != null) installingPackage.Dispose();
             if (installingOffer != null) installingOffer.Dispose();
