@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -105,6 +106,24 @@ internal static class Ui
             Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = culture;
         }));
         if (failure != null) failure.Throw();
+    }
+
+    /// <summary>
+    /// Answers the next file dialog the window opens, on Mono's managed dialog: types the path into
+    /// its file name box and confirms, or cancels when the path is null.
+    /// </summary>
+    internal static void AnswerFileDialog(string path)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += delegate
+        {
+            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm");
+            if (dialog == null) return;
+            timer.Dispose();
+            if (path != null) dialog.Controls.OfType<ComboBox>().ElementAt(1).Text = path;
+            dialog.Controls.OfType<Button>().First(button => path == null ? button.Text == "Cancel" : button.Text == "Save" || button.Text == "Open").PerformClick();
+        };
+        timer.Start();
     }
 
     internal static string Json(params object[] pairs)

@@ -21,8 +21,8 @@ internal sealed class MainWindow : Form
     private readonly UpdateCheckController updates;
     private readonly SpeechDictation dictation;
     private readonly JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+    private readonly Uri appURL;
     private WebView2 web;
-    private Uri appURL;
     private UpdateOffer installingOffer;
     private VerifiedUpdatePackage installingPackage;
 
@@ -42,6 +42,7 @@ internal sealed class MainWindow : Form
         updates = new UpdateCheckController(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DRABETRO"), Program.Log);
         dictation = new SpeechDictation(this, Post, Program.Log);
+        Uri.TryCreate(Environment.GetEnvironmentVariable("DRABETRO_APP_URL"), UriKind.Absolute, out appURL);
     }
 
     protected override async void OnShown(EventArgs e)
@@ -79,7 +80,7 @@ internal sealed class MainWindow : Form
 
     private async void StartWebUI()
     {
-        if (!Uri.TryCreate(Environment.GetEnvironmentVariable("DRABETRO_APP_URL"), UriKind.Absolute, out appURL))
+        if (appURL == null)
         {
             Program.Log("web UI: DRABETRO_APP_URL is not set, so no engine page is shown");
             return;
@@ -119,6 +120,12 @@ internal sealed class MainWindow : Form
                 case "drabetro-speech-dictation":
                     Dictate(message);
                     return;
+                case "drabetro-native-render-file":
+                    Reply(type, requestId, await NativeRenderFiles.Handle(this, appURL, message));
+                    return;
+                case "drabetro-import-model":
+                    Reply(type, requestId, ImportModel());
+                    return;
                 default:
                     throw new InvalidOperationException("The Windows host does not handle \"" + type + "\" messages.");
             }
@@ -140,6 +147,30 @@ internal sealed class MainWindow : Form
         if (action == "start") dictation.Start(id, account, project, document, session);
         else if (action == "stop") dictation.Stop(id, account, project, document, session);
         else throw new InvalidOperationException("Unknown dictation action \"" + action + "\".");
+    }
+
+    private Dictionary<string, object> ImportModel()
+    {
+        using (var dialog = new OpenFileDialog
+            {
+                Title = "Import a 3D model",
+                Filter = "3D models (*.glb;*.gltf;*.obj;*.usd;*.usda;*.usdz)|*.glb;*.gltf;*.obj;*.usd;*.usda;*.usdz"
+            })
+        {
+            if (dialog.ShowDialog(this) != DialogResult.OK) return new Dictionary<string, object> { { "cancelled", true } };
+            byte[] bytes = File.ReadAllBytes(dialog.FileName);
+            return new Dictionary<string, object>
+            {
+                { "name", Path.GetFileName(dialog.FileName) },
+                { "base64", Convert.ToBase64String(bytes) },
+                { "dependencies", ImportAssetFiles.Collect(dialog.FileName, bytes) }
+            };
+        }
+    }
+
+    private void Reply(string type, string requestId, Dictionary<string, object> result)
+    {
+        Post(new Dictionary<string, object> { { "type", type }, { "requestId", requestId }, { "result", result } });
     }
 
     internal void Post(Dictionary<string, object> message)
