@@ -114,14 +114,22 @@ internal static class Ui
     /// </summary>
     internal static void AnswerFileDialog(string path)
     {
+        WhenFormOpens(form => form.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm", dialog =>
+        {
+            if (path != null) dialog.Controls.OfType<ComboBox>().ElementAt(1).Text = path;
+            dialog.Controls.OfType<Button>().First(button => path == null ? button.Text == "Cancel" : button.Text == "Save" || button.Text == "Open").PerformClick();
+        });
+    }
+
+    internal static void WhenFormOpens(Func<Form, bool> match, Action<Form> action)
+    {
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += delegate
         {
-            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm");
-            if (dialog == null) return;
+            var form = Application.OpenForms.Cast<Form>().FirstOrDefault(match);
+            if (form == null) return;
             timer.Dispose();
-            if (path != null) dialog.Controls.OfType<ComboBox>().ElementAt(1).Text = path;
-            dialog.Controls.OfType<Button>().First(button => path == null ? button.Text == "Cancel" : button.Text == "Save" || button.Text == "Open").PerformClick();
+            action(form);
         };
         timer.Start();
     }
