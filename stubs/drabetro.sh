@@ -5,7 +5,8 @@
 # It builds the Windows shell stand-in (stubs/shell) into stubs/out as libshlwapi.so, libshell32.so
 # and libkernel32.so, which Mono finds on LD_LIBRARY_PATH; a Mono config made from the system one
 # sends kernel32's GetCurrentPackageFullName there, since the system config keeps kernel32 for Mono.
-# The opener scripts (stubs/openers) come first on PATH. Without a DISPLAY it runs under xvfb-run.
+# The opener scripts (stubs/openers) and the Default apps link come first on PATH. Without a
+# DISPLAY it runs under xvfb-run.
 set -euo pipefail
 here=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 root=$(dirname "$here")
@@ -20,7 +21,11 @@ cp "$out/libshlwapi.so" "$out/libkernel32.so"
 } > "$out/mono-config"
 export MONO_CONFIG=$out/mono-config
 export LD_LIBRARY_PATH=$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
-export PATH=$here/openers:$PATH
+# Mono's shell execute runs only an executable of the target's exact name, never xdg-open, so the
+# Default apps page gets an opener link of its own (made here: Windows names can't hold : and ?).
+mkdir -p "$out/shell-links"
+ln -sf "$here/openers/xdg-open" "$out/shell-links/ms-settings:defaultapps?registeredAppUser=DRABETRO%20%28Windows%29"
+export PATH=$here/openers:$out/shell-links:$PATH
 export DRABETRO_OPENER_LOG=${DRABETRO_OPENER_LOG:-$out/opened.log}
 dotnet build "$root/DRABETRO.slnx" -nologo -v quiet
 # Mono has no System.Speech: the recognizer stand-in (stubs/speech) goes beside DRABETRO.exe and the tests.

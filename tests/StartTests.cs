@@ -83,7 +83,7 @@ public class StartTests
     }
 
     [Fact]
-    public void RoutingTakenByAnotherAppsUserChoiceGivesFalse()
+    public void RoutingTakenByAnotherAppsUserChoiceGivesFalseAndLaunchOpensDefaultApps()
     {
         using (new TempFolders())
         {
@@ -93,6 +93,25 @@ public class StartTests
                 key.SetValue("", "\"/opt/other/other.exe\" \"%1\"");
             Assert.False(AccountProtocol.RegisterInstalled());
             Assert.Equal(Command, Value(@"Software\Classes\drabetro-windows\shell\open\command", ""));
+
+            // At launch the user is offered Default apps; Yes asks the shell for its settings page.
+            var opened = Environment.GetEnvironmentVariable("DRABETRO_OPENER_LOG");
+            var before = File.Exists(opened) ? File.ReadAllText(opened).Length : 0;
+            var log = new StringWriter();
+            TextWriter error = Console.Error;
+            Console.SetError(TextWriter.Synchronized(log));
+            try
+            {
+                Ui.Wait(Ui.Post(() =>
+                {
+                    Ui.WhenFormOpens(form => form.Text == "DRABETRO", box => box.Controls.OfType<Button>().Single(button => button.Text == "Yes").PerformClick());
+                    Program.Launch();
+                }));
+            }
+            finally { Console.SetError(error); }
+            Assert.Contains("sign-in return registration: routed to another app", log.ToString());
+            Assert.DoesNotContain("failed", log.ToString());
+            Ui.Wait(Ui.Until(() => File.ReadAllText(opened).Substring(before).Contains("ms-settings:defaultapps?registeredAppUser=DRABETRO%20%28Windows%29")));
         }
     }
 

@@ -259,6 +259,7 @@ internal sealed class UpdateBanner : UserControl
         notes.AccessibleName = "Update notes";
         notes.AccessibleRole = AccessibleRole.StaticText;
         download.Text = "Download & Install";
+        download.UseMnemonic = false;
         download.AutoSize = true;
         download.Anchor = AnchorStyles.None;
         download.Font = downloadFont;

@@ -94,6 +94,7 @@ internal sealed class MainWindow : Form
             web.BringToFront();
             await web.EnsureCoreWebView2Async(environment);
             web.CoreWebView2.WebMessageReceived += delegate(object s, CoreWebView2WebMessageReceivedEventArgs args) { Receive(args.WebMessageAsJson); };
+            web.CoreWebView2.NavigationStarting += delegate { dictation.Stop(null); };
             web.CoreWebView2.Navigate(appURL.AbsoluteUri);
         }
         catch (Exception ex)
