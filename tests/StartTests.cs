@@ -111,7 +111,7 @@ public class StartTests
             finally { Console.SetError(error); }
             Assert.Contains("sign-in return registration: routed to another app", log.ToString());
             Assert.DoesNotContain("failed", log.ToString());
-            Ui.Wait(Ui.Until(() => File.ReadAllText(opened).Substring(before).Contains("ms-settings:defaultapps?registeredAppUser=DRABETRO%20%28Windows%29")));
+            Ui.Wait(Ui.Until(() => File.Exists(opened) && File.ReadAllText(opened).Substring(before).Contains("ms-settings:defaultapps?registeredAppUser=DRABETRO%20%28Windows%29")));
         }
     }
 
