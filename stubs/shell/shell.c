@@ -53,6 +53,16 @@ static char *read_file(const char *path)
     return text;
 }
 
+/* Writes code as UTF-8 at out and returns the position after it. */
+static char *put_utf8(char *out, uint32_t code)
+{
+    if (code < 0x80) *out++ = (char)code;
+    else if (code < 0x800) { *out++ = (char)(0xC0 | code >> 6); *out++ = (char)(0x80 | (code & 0x3F)); }
+    else if (code < 0x10000) { *out++ = (char)(0xE0 | code >> 12); *out++ = (char)(0x80 | (code >> 6 & 0x3F)); *out++ = (char)(0x80 | (code & 0x3F)); }
+    else { *out++ = (char)(0xF0 | code >> 18); *out++ = (char)(0x80 | (code >> 12 & 0x3F)); *out++ = (char)(0x80 | (code >> 6 & 0x3F)); *out++ = (char)(0x80 | (code & 0x3F)); }
+    return out;
+}
+
 /* Decodes the five XML entities and numeric character references of text[0..length) into a new string. */
 static char *xml_text(const char *text, size_t length)
 {
@@ -69,10 +79,7 @@ static char *xml_text(const char *text, size_t length)
             char *end;
             unsigned long code = text[i + 2] == 'x' ? strtoul(text + i + 3, &end, 16) : strtoul(text + i + 2, &end, 10);
             if (*end == ';') {
-                if (code < 0x80) *out++ = (char)code;
-                else if (code < 0x800) { *out++ = (char)(0xC0 | code >> 6); *out++ = (char)(0x80 | (code & 0x3F)); }
-                else if (code < 0x10000) { *out++ = (char)(0xE0 | code >> 12); *out++ = (char)(0x80 | (code >> 6 & 0x3F)); *out++ = (char)(0x80 | (code & 0x3F)); }
-                else { *out++ = (char)(0xF0 | code >> 18); *out++ = (char)(0x80 | (code >> 12 & 0x3F)); *out++ = (char)(0x80 | (code >> 6 & 0x3F)); *out++ = (char)(0x80 | (code & 0x3F)); }
+                out = put_utf8(out, (uint32_t)code);
                 i = (size_t)(end - text) + 1;
                 continue;
             }
@@ -134,10 +141,7 @@ static char *from_utf16(const uint16_t *text)
         uint32_t code = text[i];
         if (code >= 0xD800 && code < 0xDC00 && text[i + 1] >= 0xDC00 && text[i + 1] < 0xE000)
             code = 0x10000 + ((code - 0xD800) << 10) + (text[++i] - 0xDC00);
-        if (code < 0x80) *out++ = (char)code;
-        else if (code < 0x800) { *out++ = (char)(0xC0 | code >> 6); *out++ = (char)(0x80 | (code & 0x3F)); }
-        else if (code < 0x10000) { *out++ = (char)(0xE0 | code >> 12); *out++ = (char)(0x80 | (code >> 6 & 0x3F)); *out++ = (char)(0x80 | (code & 0x3F)); }
-        else { *out++ = (char)(0xF0 | code >> 18); *out++ = (char)(0x80 | (code >> 12 & 0x3F)); *out++ = (char)(0x80 | (code >> 6 & 0x3F)); *out++ = (char)(0x80 | (code & 0x3F)); }
+        out = put_utf8(out, code);
     }
     *out = 0;
     return result;
