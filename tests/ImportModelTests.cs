@@ -40,11 +40,12 @@ public class ImportModelTests
     {
         using (var folders = new TempFolders())
         {
-            var model = folders.File("m/scene.obj", "mtllib \"mats/my scene.mtl\"\n");
+            var model = folders.File("m/scene.obj", "mtllib \"mats/my scene.mtl\" base.mtl\n");
+            folders.File("m/base.mtl", "newmtl base\n");
             folders.File("m/mats/my scene.mtl", "map_Kd -o 1 2 -s 1 1 1 -bm 0.5 tex/wood grain.png\n"
                 + "bump \"tex/bumpy.png\"\ndisp -mm 0 1 height.png\nKd 1 1 1\n");
             foreach (var texture in new[] { "m/mats/tex/wood grain.png", "m/mats/tex/bumpy.png", "m/mats/height.png" }) folders.File(texture, "t");
-            Assert.Equal(new[] { "mats/my scene.mtl", "mats/tex/wood grain.png", "mats/tex/bumpy.png", "mats/height.png" },
+            Assert.Equal(new[] { "mats/my scene.mtl", "base.mtl", "mats/tex/wood grain.png", "mats/tex/bumpy.png", "mats/height.png" },
                 Paths(ImportAssetFiles.Collect(model, File.ReadAllBytes(model))));
         }
     }
@@ -67,8 +68,8 @@ public class ImportModelTests
     {
         using (var folders = new TempFolders())
         {
-            var model = folders.File("u/stage.usda", "#usda 1.0\ndef \"Room\" (references = @parts/room.usda@) {}\nasset tex = @tex.png@\n");
-            folders.File("u/parts/room.usda", "#usda 1.0\nasset floor = @floor.png@\n");
+            var model = folders.File("u/stage.usda", "#usda 1.0\ndef \"Room\" (references = @parts/room.usda@) {}\nasset tex = @./tex.png@\n");
+            folders.File("u/parts/room.usda", "#usda 1.0\nasset floor = @./floor.png@\n");
             folders.File("u/tex.png", "t");
             folders.File("u/parts/floor.png", "f");
             Assert.Equal(new[] { "parts/room.usda", "tex.png", "parts/floor.png" }, Paths(ImportAssetFiles.Collect(model, File.ReadAllBytes(model))));

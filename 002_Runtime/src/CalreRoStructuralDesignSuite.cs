@@ -605,11 +605,12 @@ internal static class ImportAssetFiles
             var raw = pending.Dequeue();
             // Embedded data URIs carry their own bytes and need no file.
             if (raw.StartsWith("data:", StringComparison.OrdinalIgnoreCase)) continue;
-            var relative = raw.Replace('\\', '/');
+            // A "." part names the current folder and is dropped, so "./a.png" reads as "a.png".
+            var relative = string.Join("/", raw.Replace('\\', '/').Split('/').Where(part => part != "."));
             // Absolute paths, drive or scheme prefixes and NULs are rejected before any path API
             // sees them.
             if (relative.StartsWith("/") || relative.Contains(":") || relative.Contains("\0")) throw new InvalidOperationException("Model dependencies must be relative files inside the selected model folder.");
-            foreach (var part in relative.Split('/')) if (part == ".." || part == "." || part.Length == 0) throw new InvalidOperationException("A model dependency has an unsafe relative path.");
+            foreach (var part in relative.Split('/')) if (part == ".." || part.Length == 0) throw new InvalidOperationException("A model dependency has an unsafe relative path.");
             // Duplicates are skipped after the path check, so a reference seen twice is read once.
             if (!seen.Add(relative)) continue;
             // Counted after adding, so the 257th distinct path throws.
@@ -676,10 +677,14 @@ internal static class ImportAssetFiles
                 var trimmed = line.Trim();
                 if (trimmed.StartsWith("mtllib ", StringComparison.Ordinal))
                 {
-                    var library = trimmed.Substring(7).Trim();
-                    // A quoted library name keeps its spaces and loses only the outer quotes.
-                    if (library.StartsWith("\"") && library.EndsWith("\"")) library = library.Substring(1, library.Length - 2);
-                    result.Add(library);
+                    // Library names are separated by spaces; a quoted name keeps its spaces and loses
+                    // only the outer quotes.
+                    foreach (System.Text.RegularExpressions.Match name in System.Text.RegularExpressions.Regex.Matches(trimmed.Substring(7), @"\""[^\""]*\""|\S+"))
+                    {
+                        var library = name.Value;
+                        if (library.StartsWith("\"") && library.EndsWith("\"")) library = library.Substring(1, library.Length - 2);
+                        result.Add(library);
+                    }
                 }
             }
         }
