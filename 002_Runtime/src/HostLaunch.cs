@@ -73,7 +73,7 @@ internal static class StorageRoot
             {
                 var folder = Path.GetFileName(item.Key);
                 messages.Add("source " + item.Key);
-                foreach (var file in Files(item.Key))
+                foreach (var file in Files(item.Key, (dir, ex) => { complete = false; messages.Add("FAILED " + dir + ": " + ex.Message); }))
                 {
                     // Source paths come from walking item.Key, so the prefix cut leaves the path
                     // relative to that folder, for example
@@ -92,12 +92,16 @@ internal static class StorageRoot
                             continue;
                         }
                         Directory.CreateDirectory(Path.GetDirectoryName(target));
-                        File.Copy(file, target, false);
-                        File.SetLastWriteTimeUtc(target, File.GetLastWriteTimeUtc(file));
+                        // The copy is made under a temporary name and moved to the target only once
+                        // verified, so an interrupted or failed copy never stands as pinned data.
+                        var partial = target + ".migrating";
+                        File.Copy(file, partial, true);
+                        File.SetLastWriteTimeUtc(partial, File.GetLastWriteTimeUtc(file));
                         // The copy is re-hashed against its source; a mismatch goes through the
                         // catch below, marks the run incomplete and leaves the marker unwritten so
                         // the next launch retries.
-                        if (Hash(target) != Hash(file)) throw new IOException("verification failed");
+                        if (Hash(partial) != Hash(file)) throw new IOException("verification failed");
+                        File.Move(partial, target);
                         copied++;
                         messages.Add("copied " + file + " -> " + target);
                     }
@@ -119,10 +123,9 @@ internal static class StorageRoot
 
     /// <summary>
     /// Iterative depth-first walk with an explicit stack. A directory that cannot be listed is
-    /// skipped silently, and its files never reach the copy loop, so they are absent from the
-    /// counts.
+    /// reported to failed and skipped, so the caller can mark the run incomplete.
     /// </summary>
-    private static IEnumerable<string> Files(string root)
+    private static IEnumerable<string> Files(string root, Action<string, Exception> failed)
     {
         var dirs = new Stack<string>();
         dirs.Push(root);
@@ -131,7 +134,7 @@ internal static class StorageRoot
             var dir = dirs.Pop();
             string[] files; string[] subdirs;
             try { files = Directory.GetFiles(dir); subdirs = Directory.GetDirectories(dir); }
-            catch (Exception) { continue; }
+            catch (Exception ex) { failed(dir, ex); continue; }
             foreach (var file in files)
             {
                 if (IsReparse(file)) continue;
