@@ -14,10 +14,10 @@ public static class AccountProtocol {
   public const string CanonicalEngineScheme = "cds";
   const uint ReadStringKind = 1;     // ASSOCSTR_COMMAND, human-readable target
   const uint RawStringKind = 2;      // ASSOCSTR_EXECUTABLE, exact associated program
-  const uint DdeApplicationKind = 18;
+  const uint DdeApplicationKind = 9;
   const uint ResolveNone = 0x1100;
   const uint ChangeNotifyAssociation = 0x08000000;
-  const uint ChangeNotifyFlush = 0x00002000;
+  const uint ChangeNotifyFlush = 0x00001000;
   [DllImport("shlwapi.dll", EntryPoint="AssocQueryStringW", ExactSpelling=true, CharSet=CharSet.Unicode)]
   static extern uint AssocQueryStringW(uint flags,uint kind,string association,string extra,StringBuilder output,ref uint length);
   [DllImport("shell32.dll")]

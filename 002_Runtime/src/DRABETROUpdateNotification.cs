@@ -395,6 +395,8 @@ internal sealed class UpdateBanner : UserControl
             // Child controls are disposed by the base class; the fonts and tooltip are not
             // children, so they are released here.
             tips.Dispose(); messageFont.Dispose(); notesFont.Dispose(); downloadFont.Dispose();
+            // A shown offer is owned, so it is disposed with the banner.
+            if (offer != null) { offer.Dispose(); offer = null; }
         }
         base.Dispose(disposing);
     }

@@ -194,7 +194,6 @@ internal sealed class MainWindow : Form
         {
             updates.Dispose();
             dictation.Dispose();
-            banner.HideOffer();
             if (installingPackage != null) installingPackage.Dispose();
             if (installingOffer != null) installingOffer.Dispose();
         }

@@ -20,7 +20,7 @@
 #define APPMODEL_ERROR_NO_PACKAGE 15700
 #define ASSOCSTR_COMMAND 1u
 #define ASSOCSTR_EXECUTABLE 2u
-#define ASSOCSTR_DDEAPPLICATION 18u
+#define ASSOCSTR_DDEAPPLICATION 9u
 
 int32_t GetCurrentPackageFullName(uint32_t *length, uint16_t *name)
 {
