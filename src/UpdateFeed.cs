@@ -515,8 +515,8 @@ internal static class UpdateFeed
                 genesisRelease) return null;
             string platform, channelName, marketing, packageVersion, feedVersion,
                 recoveryFrom, previousPackage, previousFeed, previousReport, identityName,
-                publisher, architecture, artifactSigningEku, sourceRevision, packageUri, package,
-                releasedAt, expiresAt;
+                publisher, architecture, artifactSigningEku, sourceRevision, packageUri,
+                packageSHA256, releasedAt, expiresAt;
             long packageBytes, recoveryEpoch, previousRecoveryEpoch;
             bool recoveryRelease;
             // The manifest must name the exact installed package and feed version, recovery epoch,
@@ -551,8 +551,8 @@ internal static class UpdateFeed
                 !UpdateChannel.TryText(root, "sourceRevision", out sourceRevision) ||
                 !IsLowerHex(sourceRevision, 40) ||
                 !UpdateChannel.TryText(root, "packageUri", out packageUri) ||
-                !UpdateChannel.TryText(root, "packageSHA256", out package) ||
-                !IsLowerHex(package, 64) ||
+                !UpdateChannel.TryText(root, "packageSHA256", out packageSHA256) ||
+                !IsLowerHex(packageSHA256, 64) ||
                 !UpdateChannel.TryNonNegativeInteger(root, "packageBytes", out packageBytes) ||
                 packageBytes < 1 || packageBytes > UpdateFeed.MaximumPackageBytes ||
                 !UpdateChannel.TryBoolean(root, "recoveryRelease", out recoveryRelease) ||
@@ -577,7 +577,7 @@ internal static class UpdateFeed
             }
 
             Uri parsedPackageUri;
-            string expectedPackageName = "DRABETRO-" + packageVersion + "-" + architecture + "-" + package + ".msix";
+            string expectedPackageName = "DRABETRO-" + packageVersion + "-" + architecture + "-" + packageSHA256 + ".msix";
             if (!UpdateChannel.TryPublicHttps(packageUri, ".msix", out parsedPackageUri) ||
                 !UpdateChannel.SameOrigin(channel.ManifestUri, parsedPackageUri) ||
                 !string.IsNullOrEmpty(parsedPackageUri.Query) ||
@@ -607,7 +607,7 @@ internal static class UpdateFeed
                 return null;
 
             return new AuthenticatedUpdateManifest(marketing, packageVersion, feedVersion,
-                parsedPackageUri, package, packageBytes, recoveryRelease, recoveryEpoch,
+                parsedPackageUri, packageSHA256, packageBytes, recoveryRelease, recoveryEpoch,
                 expires, notes);
         }
         catch (ArgumentException) { return null; }
@@ -617,9 +617,9 @@ internal static class UpdateFeed
     private static bool IsLowerHex(string value, int length)
     {
         if (value == null || value.Length != length) return false;
-        for (int isIndex = 0; isIndex < value.Length; isIndex++)
+        for (int index = 0; index < value.Length; index++)
         {
-            char item = value[isIndex];
+            char item = value[index];
             if (!((item >= '0' && item <= '9') || (item >= 'a' && item <= 'f')))
                 return false;
         }
