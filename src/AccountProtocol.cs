@@ -12,8 +12,8 @@ using Microsoft.Win32;
 public static class AccountProtocol {
   public const string ReturnScheme = "drabetro-windows";
   public const string CanonicalEngineScheme = "cds";
-  const uint ReadStringKind = 1;     // ASSOCSTR_COMMAND, human-readable target
-  const uint RawStringKind = 2;      // ASSOCSTR_EXECUTABLE, exact associated program
+  const uint CommandKind = 1;        // ASSOCSTR_COMMAND, human-readable target
+  const uint ExecutableKind = 2;     // ASSOCSTR_EXECUTABLE, exact associated program
   const uint DdeApplicationKind = 9;
   const uint ResolveNone = 0x1100;
   const uint ChangeNotifyAssociation = 0x08000000;
@@ -52,7 +52,7 @@ public static class AccountProtocol {
     return builder.ToString();
   }
   public static bool IsNative(string executable,string protocol) {
-    string command=Query(protocol,ReadStringKind),target=Query(protocol,RawStringKind),dde=Query(protocol,DdeApplicationKind);
+    string command=Query(protocol,CommandKind),target=Query(protocol,ExecutableKind),dde=Query(protocol,DdeApplicationKind);
     // Native only when all three agree: the exact executable path, the exact quoted command line
     // Register writes, and no DDE application; a handler that matches the exe but uses other
     // arguments or DDE still counts as foreign.
