@@ -210,8 +210,8 @@ internal static class UpdateTrust
         if (!ValidTrustPolicy(expectedPublisher, expectedProfileEku) || !IsPlainFile(catalogPath, 2097152L)
             || member == null || !member.CanRead || member.Length < 1 || member.Length > maximumMemberBytes
             || member.SafeFileHandle.IsInvalid || member.SafeFileHandle.IsClosed) return false;
-        IntPtr catAdmin = IntPtr.Zero, cataloguePtr = IntPtr.Zero;
-        bool structOwnsHandle = false;
+        IntPtr catAdmin = IntPtr.Zero, catalogPtr = IntPtr.Zero;
+        bool structureMarshalled = false;
         var data = new WinTrustData();
         try
         {
@@ -237,13 +237,13 @@ internal static class UpdateTrust
                 pcwszMemberFilePath = Path.GetFullPath(memberPath),
                 hMemberFile = fileHandle, hCatAdmin = catAdmin
             };
-            cataloguePtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustCatalogInfo)));
-            Marshal.StructureToPtr(catalogInformation, cataloguePtr, false);
+            catalogPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustCatalogInfo)));
+            Marshal.StructureToPtr(catalogInformation, catalogPtr, false);
             // Set only after StructureToPtr has succeeded, since only then does the native block
             // hold marshalled path strings that DestroyStructure must free. If AllocHGlobal
             // succeeds but StructureToPtr throws, the block is freed without DestroyStructure.
-            structOwnsHandle = true;
-            data = NewTrustData(WTD_CHOICE_CATALOG, cataloguePtr);
+            structureMarshalled = true;
+            data = NewTrustData(WTD_CHOICE_CATALOG, catalogPtr);
             if (!Verify(ref data)) return false;
             return TrustedSignerMatches(ref data, expectedPublisher, expectedProfileEku);
         }
@@ -258,10 +258,10 @@ internal static class UpdateTrust
             // The trust state is closed before the info block and the catalog admin context are
             // freed. Verification state still refers to them until the close call returns.
             CloseTrust(ref data);
-            if (cataloguePtr != IntPtr.Zero)
+            if (catalogPtr != IntPtr.Zero)
             {
-                if (structOwnsHandle) Marshal.DestroyStructure(cataloguePtr, typeof(WinTrustCatalogInfo));
-                Marshal.FreeHGlobal(cataloguePtr);
+                if (structureMarshalled) Marshal.DestroyStructure(catalogPtr, typeof(WinTrustCatalogInfo));
+                Marshal.FreeHGlobal(catalogPtr);
             }
             // The catalog admin context is released last because the catalog info block refers to
             // it.
@@ -288,7 +288,7 @@ internal static class UpdateTrust
             || file == null || !file.CanRead || file.Length < 1 || file.Length > maximumBytes
             || file.SafeFileHandle.IsInvalid || file.SafeFileHandle.IsClosed) return false;
         IntPtr filePtr = IntPtr.Zero;
-        bool structOwnsHandle = false;
+        bool structureMarshalled = false;
         var data = new WinTrustData();
         try
         {
@@ -299,7 +299,7 @@ internal static class UpdateTrust
             };
             filePtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
             Marshal.StructureToPtr(fileInfo, filePtr, false);
-            structOwnsHandle = true;
+            structureMarshalled = true;
             data = NewTrustData(WTD_CHOICE_FILE, filePtr);
             if (!Verify(ref data)) return false;
             return TrustedSignerMatches(ref data, expectedPublisher, expectedProfileEku);
@@ -315,7 +315,7 @@ internal static class UpdateTrust
             CloseTrust(ref data);
             if (filePtr != IntPtr.Zero)
             {
-                if (structOwnsHandle) Marshal.DestroyStructure(filePtr, typeof(WinTrustFileInfo));
+                if (structureMarshalled) Marshal.DestroyStructure(filePtr, typeof(WinTrustFileInfo));
                 Marshal.FreeHGlobal(filePtr);
             }
         }
