@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
-using Microsoft.Win32.SafeHandles;
 
 internal static class UpdateTrust
 {
@@ -219,8 +218,7 @@ internal static class UpdateTrust
                 || catAdmin == IntPtr.Zero) return false;
             // The same open handle that was size-checked is both hashed and passed to WinTrust.
             // The path is supplied only as the name the API requires.
-            SafeFileHandle handle = member.SafeFileHandle;
-            IntPtr fileHandle = handle.DangerousGetHandle();
+            IntPtr fileHandle = member.SafeFileHandle.DangerousGetHandle();
             uint hashLength = 0;
             // The first call passes a null buffer to learn the hash size. With the SHA256 context
             // anything other than 32 bytes is rejected, both here and after the second call fills
