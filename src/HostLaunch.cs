@@ -160,9 +160,8 @@ internal static class StorageRoot
     {
         // Paths are compared case-insensitively after normalising and trimming a trailing
         // separator, matching how Windows paths resolve.
-        var x = Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar);
-        return string.Equals(x, Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar),
-            StringComparison.OrdinalIgnoreCase);
+        return string.Equals(Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar),
+            Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
     }
 
     private static string Hash(string path)
