@@ -176,7 +176,7 @@ internal static class DialogFolders
 {
     // Cancelling a dialog must not reset the user to Documents.  This
     // folder-only cache holds no secrets.
-    private static string File()
+    private static string LastFolderFile()
     {
         var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         return string.IsNullOrEmpty(local) ? null
@@ -187,10 +187,10 @@ internal static class DialogFolders
     {
         try
         {
-            var file = File();
-            if (file != null && System.IO.File.Exists(file))
+            var file = LastFolderFile();
+            if (file != null && File.Exists(file))
             {
-                var saved = System.IO.File.ReadAllText(file).Trim();
+                var saved = File.ReadAllText(file).Trim();
                 // Only an absolute folder that still exists is returned; an empty, relative or
                 // deleted path falls back to the caller's default.
                 if (saved.Length > 0 && Path.IsPathRooted(saved)
@@ -205,11 +205,11 @@ internal static class DialogFolders
     {
         try
         {
-            var file = File();
+            var file = LastFolderFile();
             if (file == null || string.IsNullOrEmpty(folder)
                 || !Directory.Exists(folder)) return;
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            System.IO.File.WriteAllText(file, Path.GetFullPath(folder));
+            File.WriteAllText(file, Path.GetFullPath(folder));
         }
         catch (Exception) { }
     }
