@@ -3,9 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Collections.Generic;
 using System.Web.Script.Serialization;
-using System.Security.Principal;
 using Microsoft.Win32;
 
 /// <summary>App-owned, no-dependency canonical protocol registration for Windows.</summary>

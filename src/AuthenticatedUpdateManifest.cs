@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography;
 
 /// <summary>
 /// Immutable once built; the constructor stores every value as given, without checks.

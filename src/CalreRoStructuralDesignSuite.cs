@@ -1,26 +1,11 @@
 using System;
-using System.Data;
 using System.IO;
 using System.Text;
 using System.Threading;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using System.Linq;
-using Environment = System.Environment;
-using ListViewItem = System.Windows.Forms.ListViewItem;
-using Control = System.Windows.Forms.Control;
-using Path = System.IO.Path;
-using DataFormats = System.Windows.Forms.DataFormats;
 
 internal sealed class SpeechDictation : IDisposable
 {
