@@ -13,7 +13,7 @@ using DRABETRO.Runtime;
 internal static class UpdateFeed
 {
     private const int MaximumManifestBytes = 64 * 1024;
-    private const int MaximumCatalogBytes = 2 * 1024 * 1024;
+    internal const int MaximumCatalogBytes = 2 * 1024 * 1024;
     internal const long MaximumPackageBytes = 160L * 1024 * 1024 * 1024;
     internal const double RequiredFreeSpaceFactor = 2.2;
     private const int MaximumTransferAttempts = 6;

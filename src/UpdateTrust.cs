@@ -206,7 +206,7 @@ internal static class UpdateTrust
     {
         // The catalog file is capped at 2097152 bytes (2 MiB), independently of the member's
         // limit.
-        if (!ValidTrustPolicy(expectedPublisher, expectedProfileEku) || !IsPlainFile(catalogPath, 2097152L)
+        if (!ValidTrustPolicy(expectedPublisher, expectedProfileEku) || !IsPlainFile(catalogPath, UpdateFeed.MaximumCatalogBytes)
             || member == null || !member.CanRead || member.Length < 1 || member.Length > maximumMemberBytes
             || member.SafeFileHandle.IsInvalid || member.SafeFileHandle.IsClosed) return false;
         IntPtr catAdmin = IntPtr.Zero, catalogPtr = IntPtr.Zero;
